@@ -289,7 +289,7 @@ namespace LanmeLio.Benchmark
                     var e = new DriveEntry
                     {
                         Root = d.RootDirectory.FullName,
-                        Letter = d.RootDirectory.FullName.Substring(0, 2).ToUpperInvariant(),
+                        Letter = d.RootDirectory.FullName.Substring(0, Math.Min(2, d.RootDirectory.FullName.Length)).ToUpperInvariant(),
                         Total = d.TotalSize,
                         Free = d.AvailableFreeSpace,
                         IsSystem = systemRoot != null && string.Equals(systemRoot, d.RootDirectory.FullName, StringComparison.OrdinalIgnoreCase),

@@ -92,6 +92,8 @@ namespace LanmeLio.Benchmark {
         /// </summary>
         public TestRow Row(TestKind kind) { return rows.First(r => r.Kind == kind); }
 
+        public void SetRow(TestKind kind, string detail) { SetRow(kind, detail, null, null, Tone.Neutral, false); }
+
         public void SetRow(TestKind kind, string detail, string value, string verdict, Tone tone, bool hasResult) {
             var r = Row(kind);
             r.Detail = detail;
