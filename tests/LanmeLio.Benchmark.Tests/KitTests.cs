@@ -10,7 +10,7 @@ namespace LanmeLio.Benchmark.Tests
         [InlineData("--demo --capture /tmp/shots", "--capture", "/tmp/shots")]
         [InlineData("--demo --capture", "--capture", null)]
         [InlineData("--demo", "--capture", null)]
-        public void OptionIsTheArgumentAfterItsName(string args, string name, string expected)
+        public void OptionIsTheArgumentAfterItsName(string args, string name, string? expected)
         {
             Assert.Equal(expected, KitProgram.Option(args.Split(' '), name));
         }
