@@ -65,7 +65,7 @@ namespace LanmeLio.Kit {
             else if (v is string s) WriteString(sb, s);
             else if (v is bool b) sb.Append(b ? "true" : "false");
             else if (v is double x) sb.Append(x.ToString("R", C));
-            else if (v is int || v is long || v is decimal) sb.Append(Convert.ToString(v, C));
+            else if (v is int || v is long) sb.Append(Convert.ToString(v, C));
             else if (v is IDictionary d) {
                 sb.Append('{');
                 bool first = true;
