@@ -414,8 +414,8 @@ namespace LanmeLio.Kit {
         public void AddAction(string text, ButtonKind kind, string glyph, Action action) {
             var b = new FlatButton(T, text, kind, glyph);
             b.Click += (s, e) => action();
-            AddButton(b);
             buttons.Add(b);
+            AddButton(b);
             LayoutChildren();
             Invalidate();
         }
