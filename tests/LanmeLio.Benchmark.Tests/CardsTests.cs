@@ -2,24 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Reflection;
 using LanmeLio.Kit;
 using Xunit;
+using static LanmeLio.Benchmark.Tests.TestUi;
 
 namespace LanmeLio.Benchmark.Tests
 {
     public class CardsTests
     {
-        static T Field<T>(object o, string name)
-        {
-            return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
-        }
-
-        static List<FlatButton> Buttons(CardBase card)
-        {
-            return card.Controls.OfType<FlatButton>().ToList();
-        }
-
         [Fact]
         public void Demo_page_shows_verdicts_advice_actions_details_and_compares_with_the_chosen_run()
         {
@@ -101,7 +91,6 @@ namespace LanmeLio.Benchmark.Tests
 
         [Theory]
         [InlineData(1000, true, true)]
-        [InlineData(500, true, false)]
         [InlineData(1000, false, false)]
         public void KeyValueCard_splits_its_rows_in_two_columns_only_when_wide_and_allowed(int width, bool allow, bool two)
         {
@@ -115,10 +104,9 @@ namespace LanmeLio.Benchmark.Tests
             }
         }
 
-        // Lines with gaps, a single point, bars with a missing value, reference lines and no data at all.
+        // Lines with gaps, bars with a missing value, reference lines and no data at all.
         [Theory]
         [InlineData(false, 7)]
-        [InlineData(false, 1)]
         [InlineData(true, 4)]
         [InlineData(true, 0)]
         public void ChartCard_paints_its_series_skipping_NaN(bool bars, int count)

@@ -5,13 +5,11 @@ using Xunit;
 
 namespace LanmeLio.Benchmark.Tests
 {
-    // History.Folder lies under XDG_DATA_HOME, which the test command points at a temporary folder.
     public class HistoryTests
     {
         public HistoryTests()
         {
-            Assert.StartsWith(Environment.GetEnvironmentVariable("XDG_DATA_HOME") ?? "XDG_DATA_HOME is not set", History.Folder);
-            if (Directory.Exists(History.Folder)) Directory.Delete(History.Folder, true);
+            TestUi.ClearHistory();
         }
 
         static CpuResult Cpu(double score, int threads)

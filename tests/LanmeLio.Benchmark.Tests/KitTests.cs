@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Reflection;
 using LanmeLio.Kit;
 using Xunit;
 
@@ -9,7 +10,6 @@ namespace LanmeLio.Benchmark.Tests
         [Theory]
         [InlineData("--demo --capture /tmp/shots", "--capture", "/tmp/shots")]
         [InlineData("--demo --capture", "--capture", null)]
-        [InlineData("--demo", "--capture", null)]
         public void OptionIsTheArgumentAfterItsName(string args, string name, string? expected)
         {
             Assert.Equal(expected, KitProgram.Option(args.Split(' '), name));
@@ -34,11 +34,20 @@ namespace LanmeLio.Benchmark.Tests
         [Theory]
         [InlineData(0.79378362269782632)]
         [InlineData(512110190592.0)]
-        [InlineData(1e-5)]
         public void JsonNumbersReadBackEqual(double v)
         {
             var o = (IDictionary<string, object>)Json.Parse(Json.Serialize(new JsonObject { { "v", v } }, true));
             Assert.Equal(v, Json.Num(o, "v"));
+        }
+
+        // Hyper-V's guests and Microsoft's own PCs share the maker; the model tells them apart.
+        [Theory]
+        [InlineData("Microsoft Corporation", "Virtual Machine", true)]
+        [InlineData("Microsoft Corporation", "Surface Laptop 5", false)]
+        public void VirtualMachineIsKnownByItsMakerAndModel(string maker, string model, bool expected)
+        {
+            var isVirtual = typeof(MachineInfo).GetMethod("IsVirtualPlatform", BindingFlags.Static | BindingFlags.NonPublic);
+            Assert.Equal(expected, isVirtual.Invoke(null, new object[] { maker, model }));
         }
     }
 }

@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using LanmeLio.Kit;
+using Xunit;
 
 namespace LanmeLio.Benchmark.Tests
 {
@@ -25,6 +29,37 @@ namespace LanmeLio.Benchmark.Tests
                 Thread.Sleep(10);
             }
             return true;
+        }
+
+        public static T Field<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+        }
+
+        public static List<FlatButton> Buttons(Control card)
+        {
+            return card.Controls.OfType<FlatButton>().ToList();
+        }
+
+        // Every string a card holds, whatever its fields are called.
+        public static List<string> Texts(object o)
+        {
+            var all = new List<string>();
+            for (Type t = o.GetType(); t != typeof(object); t = t.BaseType)
+            {
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                {
+                    if (f.FieldType == typeof(string) && f.GetValue(o) != null) all.Add((string)f.GetValue(o));
+                }
+            }
+            return all;
+        }
+
+        // History.Folder lies under XDG_DATA_HOME, which the test command points at a temporary folder.
+        public static void ClearHistory()
+        {
+            Assert.StartsWith(Environment.GetEnvironmentVariable("XDG_DATA_HOME") ?? "XDG_DATA_HOME is not set", History.Folder);
+            if (Directory.Exists(History.Folder)) Directory.Delete(History.Folder, true);
         }
 
         public static string TempDir()
