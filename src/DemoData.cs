@@ -58,9 +58,10 @@ namespace LanmeLio.Benchmark {
             r.Mem = new MemResult { ReadGBs = 20.6, CopyGBs = 9.2, LatencyNs = 94, Threads = 6 };
             r.Mem.Score = Scoring.MemScore(r.Mem.ReadGBs, r.Mem.LatencyNs);
             r.Disk = Disk("C:", "sata", "SATA SSD", "M.2 SATA SSD 256GB", 545, 468, 8800, 19500);
-            // Disk always fills in a 512 GB disk, so the older run overrides the size for its 256
-            // GB drive.
+            // Disk always fills in a 512 GB disk, so the older run overrides the disk and volume
+            // sizes for its 256 GB drive.
             r.Disk.DiskBytes = 256060514304L;
+            r.Disk.VolumeBytes = 254521000000L;
             return r;
         }
 

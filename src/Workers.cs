@@ -212,6 +212,9 @@ namespace LanmeLio.Benchmark {
                     // Virtualised or trimmed Windows: no per-core processor-performance
                     // counter. Load alone is still worth keeping.
                     perfAvailable = false;
+                    foreach (var c in perfs.Concat(utils)) c.Dispose();
+                    if (total != null) total.Dispose();
+                    if (totalPerf != null) totalPerf.Dispose();
                     perfs = new PerformanceCounter[0];
                     utils = new PerformanceCounter[0];
                     totalPerf = null;
