@@ -55,7 +55,7 @@ namespace LanmeLio.Benchmark {
                     TimeSpan now = clock.Elapsed; double t = now.TotalSeconds;
                     // Run boundaries fall at 2.0 s to end the warm-up, then every 2.5 s after
                     // that: 4.5, 7.0, and so on.
-                    double next = winStart + interval, mark = 2.0 + (cur + 1) * RunSec;
+                    double next = winStart + interval, mark = WarmupSec + (cur + 1) * RunSec;
                     double slice = Math.Min(next, mark) - t;
                     // Sleeps until the earlier of the next live-score window or the next run
                     // boundary. Gaps under 2 ms are polled without sleeping.
@@ -99,7 +99,7 @@ namespace LanmeLio.Benchmark {
             result.Score = med;
             // Scales the median into a raw figure. A median of 1000 gives 1450 single-core and
             // 6300 multi-core.
-            result.Raw = (med / 1000.0) * (multi ? 6300.0 : 1450.0);
+            result.Raw = (med / 1000.0) * (multi ? Scoring.CpuMultiRefRaw : Scoring.CpuSingleRefRaw);
             // Spread is the range over the median. Runs from 1171 to 1192 with a median of 1180
             // give about 1.8 %.
             result.SpreadPct = med > 0 ? ((scores.Max() - scores.Min()) / med) * 100.0 : 0;

@@ -75,7 +75,7 @@ namespace LanmeLio.Benchmark {
         private static CpuResult Cpu(double[] runs, int threads, double clock, double unused, double bg) {
             CpuResult c = new CpuResult();
             c.Runs = runs; c.Threads = threads; c.Score = Stats.Median(runs);
-            c.Raw = (c.Score / 1000.0) * (threads > 1 ? 6300.0 : 1450.0);
+            c.Raw = (c.Score / 1000.0) * (threads > 1 ? Scoring.CpuMultiRefRaw : Scoring.CpuSingleRefRaw);
             c.BaseMhz = 2100; c.ClockMhz = clock; c.PerfPct = clock / 2100.0 * 100.0;
             c.BackgroundPct = bg;
             // Compares the mean of the first two runs with the last two, as the real benchmark

@@ -36,7 +36,7 @@ namespace LanmeLio.Benchmark {
         /// Lands 10.625 s into the multi-core test when the single-core test runs before it. That
         /// is 2 s of warm-up plus 8.625 s, so (8.625 / 2.5) gives run 4 of 6.
         /// </summary>
-        public static double MultiFreezePoint { get { return 1.5 + CpuBench.PlannedSeconds(false) + 2.0 + 8.625; } }
+        public static double MultiFreezePoint { get { return 1.5 + CpuBench.PlannedSeconds(false) + CpuBench.WarmupSec + 8.625; } }
 
         private static double Length(TestKind t) { return t == TestKind.CpuSingle ? CpuBench.PlannedSeconds(false) : t == TestKind.CpuMulti ? CpuBench.PlannedSeconds(true) : t == TestKind.Memory ? 8.5 : 14.0; }
 
@@ -84,7 +84,7 @@ namespace LanmeLio.Benchmark {
             var rng = new XorShift(77 + (ulong)t);
             var samples = new List<double>();
             if (t == TestKind.CpuSingle || t == TestKind.CpuMulti) {
-                bool multi = t == TestKind.CpuMulti; var m = multi ? target.Multi : target.Single; int planned = multi ? 6 : 5;
+                bool multi = t == TestKind.CpuMulti; var m = multi ? target.Multi : target.Single; int planned = multi ? CpuBench.MultiRuns : CpuBench.SingleRuns;
                 int n = (int)(u / 0.5);
                 for (int i = 1; i <= n; i++) {
                     double ts = i * 0.5;
@@ -95,7 +95,7 @@ namespace LanmeLio.Benchmark {
                 }
                 // The first 2 s of a CPU test are warm-up, then each run takes 2.5 s. For example,
                 // u = 7 gives (5 / 2.5) = 2, which shows "run 3".
-                int cur = u < 2 ? -1 : (int)((u - 2.0) / 2.5);
+                int cur = u < CpuBench.WarmupSec ? -1 : (int)((u - CpuBench.WarmupSec) / CpuBench.RunSec);
                 double pct = multi ? (172 - Math.Min(1, u / len) * 26) : 186.5;
                 // For single-core, 2100 × 186.5 / 100 = 3916.5.
                 double clock = 2100 * pct / 100;

@@ -14,7 +14,7 @@ namespace LanmeLio.Benchmark
         private const int SeqBlock = 1 << 20;                     // 1 MB
         private const int Queue = 8;                              // sequential blocks in flight
         private const int RndBlock = 4096;
-        private const long MinFree = 2147483648L;                 // the drive menu's 2 GB rule
+        public const long MinFree = 2147483648L;
 
         /// <summary>Seconds at the start of each measured step that are not counted.</summary>
         private const double Warm = 0.5;

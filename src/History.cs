@@ -62,7 +62,7 @@ namespace LanmeLio.Benchmark
                 Directory.CreateDirectory(Folder);
                 var root = new JsonObject();
                 root.Add("app", AppInfo.ProductName + " " + AppInfo.Version);
-                root.Add("note", "1000 = this app's reference: an Intel Core i5-8250U laptop (2017) with dual-channel DDR4-2400 memory and a SATA SSD (estimated)");
+                root.Add("note", Scoring.ReferenceText);
                 // Sorted oldest first, then the oldest are skipped so the newest sixty remain: 75
                 // runs skip 15, and 40 runs skip none.
                 root.Add("runs", runs.OrderBy(r => r.When).Skip(Math.Max(0, runs.Count - MaxRuns)).Select(r => (object)r.ToJson()).ToList());

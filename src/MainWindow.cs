@@ -585,14 +585,14 @@ namespace LanmeLio.Benchmark {
             double? score = Scoring.Overall(s);
             if (score == null) {
                 overall.Set(null, "—", "Not tested yet", Tone.Neutral,
-                    "Run all tests to get the overall score. 1000 = Core i5-8250U laptop with a SATA SSD (estimated).");
+                    "Run all tests to get the overall score. " + Scoring.ReferenceShort + ".");
                 return;
             }
             Tone tone;
             string verdict = Scoring.Verdict(null, score.Value, out tone);
             overall.Set(Scoring.Ring(score.Value), F.Score(score.Value),
                 s.HasAll ? verdict : verdict + " · partial", tone,
-                (s.HasAll ? "" : "Not all tests have run yet. ") + "1000 = Core i5-8250U laptop with a SATA SSD (estimated).");
+                (s.HasAll ? "" : "Not all tests have run yet. ") + Scoring.ReferenceShort + ".");
         }
 
         void FillCpuChart(ResultSet s) {
@@ -674,7 +674,7 @@ namespace LanmeLio.Benchmark {
                 details.Add("4K random read", F.Iops(d.RndReadIops) + " · " + F.MBs(d.RndReadIops * 4096.0 / 1e6) + " (one at a time)");
                 details.Add("4K random write", F.Iops(d.RndWriteIops) + " · " + F.MBs(d.RndWriteIops * 4096.0 / 1e6) + " (one at a time, write-through)");
             }
-            details.Add("Scale", "1000 = Core i5-8250U laptop with a SATA SSD (estimated)");
+            details.Add("Scale", Scoring.ReferenceShort);
         }
 
         static string Clock(CpuResult r) {
@@ -906,7 +906,7 @@ namespace LanmeLio.Benchmark {
             live.SetLines(null);
             now.Clear();
             now.Add("Test", "Getting ready");
-            overall.Set(null, "…", "Testing", Tone.Info, "The overall score appears when the tests finish. 1000 = Core i5-8250U laptop with a SATA SSD (estimated).");
+            overall.Set(null, "…", "Testing", Tone.Info, "The overall score appears when the tests finish. " + Scoring.ReferenceShort + ".");
 
             UpdateSpans();
             ShowCards(true, progress, live, now, overall, tests, scSingle, scMulti, scMem, scDisk, tools);
@@ -1140,7 +1140,7 @@ namespace LanmeLio.Benchmark {
 
             foreach (DriveEntry d in p.Drives) {
                 // At least 2 GiB (2,147,483,648 bytes) must be free for the 1 GB test file.
-                bool enough = d.Free >= 2147483648L;
+                bool enough = d.Free >= DiskBench.MinFree;
                 ToolStripMenuItem item = new ToolStripMenuItem(d.MenuText + (enough ? "" : "  (needs 2 GB free)"));
                 item.Checked = string.Equals(d.Letter, CurrentDrive, StringComparison.OrdinalIgnoreCase);
                 item.Enabled = enough;

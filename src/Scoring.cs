@@ -108,7 +108,7 @@ namespace LanmeLio.Benchmark
         public static double? Overall(ResultSet s) { return Overall(s.Single, s.Multi, s.Mem, s.Disk); }
 
         // The side ring's fill in percent on a log scale: 0 when nothing has been measured, at least 2, and full at a score of 5000 and above.
-        public static double Ring(double score) { if (score <= 0) return 0; double f = Math.Log(score / 200) / Math.Log(100 / 4.0); return Math.Max(0.02, Math.Min(1, f)) * MemLatencyRef; }
+        public static double Ring(double score) { if (score <= 0) return 0; double f = Math.Log(score / 200) / Math.Log(100 / 4.0); return Math.Max(0.02, Math.Min(1, f)) * 100; }
 
         // The verdict under a score, with thresholds for the reference = 1000; no test kind means the overall score.
         public static string Verdict(TestKind? kind, double score, out LanmeLio.Kit.Tone tone)
