@@ -42,16 +42,16 @@ namespace LanmeLio.Benchmark
         {
             // Threads are 2 to 16, based on physical cores when known. They are then capped by the
             // logical CPU count, so a single logical CPU gives 1.
-            int T = Math.Max(2, Math.Min(16, physicalCores > 0 ? physicalCores : Environment.ProcessorCount));
-            T = Math.Min(T, Math.Max(1, Environment.ProcessorCount));
+            int threads = Math.Max(2, Math.Min(16, physicalCores > 0 ? physicalCores : Environment.ProcessorCount));
+            threads = Math.Min(threads, Math.Max(1, Environment.ProcessorCount));
             long total = BufferBytes(totalRam);
             // Elements per thread, rounded down to a whole number of block pairs and never below
             // one pair. Read steps then end exactly at the array end, and the copy halves hold
             // whole blocks. Example: 256 MB over 8 threads gives 33,554,432 longs / 8 = 4,194,304
             // longs (32 MB) each.
-            int perThread = (int)Math.Max(2L * BlockLongs, ((total / 8) / T / (2L * BlockLongs)) * (2L * BlockLongs));
+            int perThread = (int)Math.Max(2L * BlockLongs, ((total / 8) / threads / (2L * BlockLongs)) * (2L * BlockLongs));
 
-            var res = new MemResult { Threads = T };
+            var res = new MemResult { Threads = threads };
 
             var clock = Stopwatch.StartNew();
             // Overall progress for this part, held below 1 until the caller finishes.
@@ -60,12 +60,12 @@ namespace LanmeLio.Benchmark
             // Written once, between the two passes, by the measuring thread. Every worker reads it
             // before each block.
             var mode = new[] { 0 };           // 0 = read pass, 1 = copy pass
-            var sinks = new long[(T + 1) * 16];            // 128-byte slots -> no false sharing
+            var sinks = new long[(threads + 1) * 16];            // 128-byte slots -> no false sharing
 
             ctx.ResetLive("Memory · read bandwidth (GB/s)", 0.25);
             ctx.Report("Memory · preparing", "Allocating " + (total >> 20) + " MB test buffer", 0.0);
 
-            using (var w = new Workers(T, i =>
+            using (var w = new Workers(threads, i =>
             {
                 var a = new long[perThread];
                 // Touches one long every 4 KB (512 × 8 bytes) so the pages are in place before
@@ -103,14 +103,14 @@ namespace LanmeLio.Benchmark
             }, ThreadPriority.Normal))
             {
                 w.Start();
-                var read = Measure(w, ctx, "Memory · read bandwidth", T, local);
+                var read = Measure(w, ctx, "Memory · read bandwidth", threads, local);
                 // A null from Measure means the user stopped the run, and the whole result is
                 // dropped.
                 if (read == null) return null;
 
                 Volatile.Write(ref mode[0], 1);
                 ctx.ResetLive("Memory · copy bandwidth (GB/s)", 0.25);
-                var copy = Measure(w, ctx, "Memory · copy bandwidth", T, local);
+                var copy = Measure(w, ctx, "Memory · copy bandwidth", threads, local);
                 if (copy == null) return null;
 
                 res.ReadGBs = Stats.Median(read);

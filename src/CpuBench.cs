@@ -52,7 +52,7 @@ namespace LanmeLio.Benchmark {
                     // On stop, no partial result is returned, and leaving the using block disposes
                     // the workers.
                     if (ctx.Stop) return null;
-                    TimeSpan now = clock.Elapsed; double t = now.TotalSeconds;
+                    double t = clock.Elapsed.TotalSeconds;
                     // Run boundaries fall at 2.0 s to end the warm-up, then every 2.5 s after
                     // that: 4.5, 7.0, and so on.
                     double next = winStart + interval, mark = WarmupSec + (cur + 1) * RunSec;
@@ -60,7 +60,7 @@ namespace LanmeLio.Benchmark {
                     // Sleeps until the earlier of the next live-score window or the next run
                     // boundary. Gaps under 2 ms are polled without sleeping.
                     if (slice > 0.002) Thread.Sleep(Math.Max(1, (int)(slice * 1000)));
-                    now = clock.Elapsed; t = now.TotalSeconds; long total = workers.Total;
+                    t = clock.Elapsed.TotalSeconds; long total = workers.Total;
                     PerfSampler.Sample last = ctx.Sampler == null ? null : ctx.Sampler.Last;
                     // Seq ensures each sampler reading is used only once. During warm-up, cycList
                     // is null, so no readings are kept for any run.
@@ -73,25 +73,25 @@ namespace LanmeLio.Benchmark {
                     }
                     if (t >= mark - 0.001) {
                         // Skipping cur = -1 keeps the warm-up out of the scores.
-                        if (cur >= 0) { double rr = (total - runBase) / Math.Max(0.001, t - runStart); scores.Add(Scoring.CpuScore(rr, multi)); cycles.Add(cycList ?? new List<double>()); }
+                        if (cur >= 0) { double runRate = (total - runBase) / Math.Max(0.001, t - runStart); scores.Add(Scoring.CpuScore(runRate, multi)); cycles.Add(cycList ?? new List<double>()); }
                         cur++; runStart = t; runBase = total; cycList = new List<double>();
                         if (cur >= runs) break;
                     }
                     string step = cur < 0 ? "warming up" : ("run " + (cur + 1) + " of " + runs);
                     double left = Math.Max(0, planned - t);
-                    var whenLines = new List<string> { threads == 1 ? "1 thread" : threads + " threads" };
-                    if (runPerf > 0 && ctx.BaseMhz > 0) whenLines.Add("effective clock " + F.Ghz(ctx.BaseMhz * runPerf / 100.0));
-                    whenLines.Add("about " + Math.Ceiling(left) + " s left");
-                    ctx.Report(label + " · " + step, string.Join(" · ", whenLines), Math.Min(1, t / planned));
-                    var whatLines = new List<string> {
+                    var detailLines = new List<string> { threads == 1 ? "1 thread" : threads + " threads" };
+                    if (runPerf > 0 && ctx.BaseMhz > 0) detailLines.Add("effective clock " + F.Ghz(ctx.BaseMhz * runPerf / 100.0));
+                    detailLines.Add("about " + Math.Ceiling(left) + " s left");
+                    ctx.Report(label + " · " + step, string.Join(" · ", detailLines), Math.Min(1, t / planned));
+                    var nowRows = new List<string> {
                         "Test", label, "Threads", threads.ToString(),
                         "Step", cur < 0 ? "Warm-up (not counted)" : ("Run " + (cur + 1) + " of " + runs),
                         "Score now", ctx.LastLive.HasValue ? F.Score(ctx.LastLive.Value) : "…" };
-                    if (scores.Count > 0) { whatLines.Add("Median so far"); whatLines.Add(F.Score(Stats.Median(scores))); }
-                    whatLines.Add("Effective clock");
-                    whatLines.Add(runPerf > 0 && ctx.BaseMhz > 0 ? F.Ghz(ctx.BaseMhz * runPerf / 100.0) + " (" + Math.Round(runPerf) + "% of base)" : "not reported");
-                    whatLines.Add("Time left"); whatLines.Add("about " + Math.Ceiling(left) + " s");
-                    ctx.SetNow(whatLines.ToArray());
+                    if (scores.Count > 0) { nowRows.Add("Median so far"); nowRows.Add(F.Score(Stats.Median(scores))); }
+                    nowRows.Add("Effective clock");
+                    nowRows.Add(runPerf > 0 && ctx.BaseMhz > 0 ? F.Ghz(ctx.BaseMhz * runPerf / 100.0) + " (" + Math.Round(runPerf) + "% of base)" : "not reported");
+                    nowRows.Add("Time left"); nowRows.Add("about " + Math.Ceiling(left) + " s");
+                    ctx.SetNow(nowRows.ToArray());
                 }
             }
             result.Runs = scores.ToArray();
@@ -105,18 +105,18 @@ namespace LanmeLio.Benchmark {
             result.SpreadPct = med > 0 ? ((scores.Max() - scores.Min()) / med) * 100.0 : 0;
             // Compares the mean of the first two runs with the last two, or one each when only two
             // or three runs exist. With fewer than two runs, no drop is computed.
-            int clockFold = Math.Min(2, scores.Count / 2);
-            if (clockFold > 0) {
-                double eClock = scores.Take(clockFold).Average(), lClock = scores.Skip(scores.Count - clockFold).Average();
-                result.DropPct = eClock > 0 ? ((eClock - lClock) / eClock) * 100.0 : 0;
-                List<double> allC = cycles.SelectMany(p => p).ToList();
-                if (allC.Count > 0) {
-                    result.PerfPct = Stats.Median(allC);
+            int endRuns = Math.Min(2, scores.Count / 2);
+            if (endRuns > 0) {
+                double early = scores.Take(endRuns).Average(), late = scores.Skip(scores.Count - endRuns).Average();
+                result.DropPct = early > 0 ? ((early - late) / early) * 100.0 : 0;
+                List<double> allPerf = cycles.SelectMany(p => p).ToList();
+                if (allPerf.Count > 0) {
+                    result.PerfPct = Stats.Median(allPerf);
                     if (ctx.BaseMhz > 0) result.ClockMhz = ctx.BaseMhz * result.PerfPct.Value / 100.0;
-                    List<double> eC = cycles.Take(clockFold).SelectMany(p => p).ToList(), lC = cycles.Skip(cycles.Count - clockFold).SelectMany(p => p).ToList();
-                    if (eC.Count > 0 && lC.Count > 0) {
-                        double eA = eC.Average(), lA = lC.Average();
-                        result.ClockDropPct = eA > 0 ? (eA - lA) / eA * 100.0 : (double?)null;
+                    List<double> earlyPerf = cycles.Take(endRuns).SelectMany(p => p).ToList(), latePerf = cycles.Skip(cycles.Count - endRuns).SelectMany(p => p).ToList();
+                    if (earlyPerf.Count > 0 && latePerf.Count > 0) {
+                        double earlyMean = earlyPerf.Average(), lateMean = latePerf.Average();
+                        result.ClockDropPct = earlyMean > 0 ? (earlyMean - lateMean) / earlyMean * 100.0 : (double?)null;
                     }
                 }
             }

@@ -168,32 +168,32 @@ namespace LanmeLio.Benchmark {
             // and prev of each such position is written when it is inserted, so stale prev values
             // are never reached.
             for (int i = 0; i < head.Length; i++) head[i] = -1;
-            int i2 = 0; int outLen = 0; int literals = 0; int inserted = 0;
-            // Stopping three short of the end keeps s[i2 + 2] in range for the hash.
-            while (i2 < n - 3) {
+            int pos = 0; int outLen = 0; int literals = 0; int inserted = 0;
+            // Stopping three short of the end keeps s[pos + 2] in range for the hash.
+            while (pos < n - 3) {
                 // The mask to 4095 matches the 4096 entries of head.
-                int h = ((s[i2] << 7) ^ (s[i2 + 1] << 4) ^ s[i2 + 2]) & 4095;
+                int h = ((s[pos] << 7) ^ (s[pos + 1] << 4) ^ s[pos + 2]) & 4095;
                 int cand = head[h]; int bestLen = 0; int bestPos = 0;
                 int steps = 0;
                 // At most six candidates per position bound the work when a chain is long.
                 while (cand >= 0 && steps < 6) {
                     int l = 0;
-                    while (i2 + l < n && l < 48 && s[cand + l] == s[i2 + l]) l++;
-                    if (l > bestLen) { bestLen = l; bestPos = i2 - cand; }
+                    while (pos + l < n && l < 48 && s[cand + l] == s[pos + l]) l++;
+                    if (l > bestLen) { bestLen = l; bestPos = pos - cand; }
                     cand = prev[cand]; steps++;
                 }
-                prev[i2] = head[h]; head[h] = i2; inserted++;
+                prev[pos] = head[h]; head[h] = pos; inserted++;
                 if (bestLen >= 4) {
                     // The copy cost is the length plus the low three bits of the distance. A
                     // 10-byte match 13 back adds 10 + 5 = 15.
                     outLen += bestLen + (bestPos & 7);
-                    int end = i2 + bestLen; i2++;
-                    while (i2 < end && i2 < n - 3) {
+                    int end = pos + bestLen; pos++;
+                    while (pos < end && pos < n - 3) {
                         // Inside a match, only every fourth position is added to the chains.
-                        if ((i2 & 3) == 0) { int h2 = ((s[i2] << 7) ^ (s[i2 + 1] << 4) ^ s[i2 + 2]) & 4095; prev[i2] = head[h2]; head[h2] = i2; }
-                        i2++;
+                        if ((pos & 3) == 0) { int h2 = ((s[pos] << 7) ^ (s[pos + 1] << 4) ^ s[pos + 2]) & 4095; prev[pos] = head[h2]; head[h2] = pos; }
+                        pos++;
                     }
-                } else { literals++; i2++; }
+                } else { literals++; pos++; }
             }
             return outLen * 3 + literals + inserted;
         }

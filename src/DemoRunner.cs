@@ -125,11 +125,11 @@ namespace LanmeLio.Benchmark {
             } else {
                 var d = target.Disk;
                 string[] subs = { "preparing 1 GB test file", "sequential write", "sequential read", "4K random read", "4K random write" };
-                double[] starts2 = { 0, 1.5, 4.0, 6.5, 10.25 }; double[] want = { 1600, d.SeqWriteMBs, d.SeqReadMBs, d.RndReadIops, d.RndWriteIops };
-                // Picks the last sub-step whose start has passed, so starts2 must stay ascending.
+                double[] subStarts = { 0, 1.5, 4.0, 6.5, 10.25 }; double[] want = { 1600, d.SeqWriteMBs, d.SeqReadMBs, d.RndReadIops, d.RndWriteIops };
+                // Picks the last sub-step whose start has passed, so subStarts must stay ascending.
                 // For example, u = 7 selects "4K random read".
-                int cur = 0; for (int i = 0; i < subs.Length; i++) if (u >= starts2[i]) cur = i;
-                for (double ts = starts2[cur] + 0.25; ts <= u; ts += 0.25) samples.Add(want[cur] * (1 + (rng.Next() % 1000 / 1000.0 - 0.5) * 0.06));
+                int cur = 0; for (int i = 0; i < subs.Length; i++) if (u >= subStarts[i]) cur = i;
+                for (double ts = subStarts[cur] + 0.25; ts <= u; ts += 0.25) samples.Add(want[cur] * (1 + (rng.Next() % 1000 / 1000.0 - 0.5) * 0.06));
                 bool iops = cur >= 3; string now = iops ? F.Iops(want[cur]) : F.MBs(want[cur]);
                 s.Status = "Storage · " + subs[cur]; s.Detail = d.Drive + " · " + d.KindText + " · now " + now; s.ChartTitle = "Storage · " + subs[cur] + (iops ? " (IOPS)" : " (MB/s)");
                 s.Now = new[] { "Test", subs[cur], "Drive", d.Drive + " · " + d.KindText, "Now", now, "Temporary file", "1 GB, deleted afterwards" };

@@ -642,9 +642,9 @@ namespace LanmeLio.Benchmark {
                 details.Add("Under sustained load", sustain, s.Multi.DropPct >= 8 ? Tone.Warn : Tone.Good);
             }
             // Uses single-core's background load when that result exists, otherwise multi-core's.
-            CpuResult partial = s.Single != null ? s.Single : s.Multi;
-            if (partial != null && partial.BackgroundPct.HasValue) {
-                details.Add("Other programs", "about " + Math.Round(partial.BackgroundPct.Value).ToString("0", C) + "% CPU load before the test", partial.BackgroundPct.Value >= 12 ? Tone.Warn : Tone.Neutral);
+            CpuResult cpu = s.Single != null ? s.Single : s.Multi;
+            if (cpu != null && cpu.BackgroundPct.HasValue) {
+                details.Add("Other programs", "about " + Math.Round(cpu.BackgroundPct.Value).ToString("0", C) + "% CPU load before the test", cpu.BackgroundPct.Value >= 12 ? Tone.Warn : Tone.Neutral);
             }
             if (s.Mem != null) {
                 details.Add("Memory bandwidth", "read " + F.GBs(s.Mem.ReadGBs) + " · copy " + F.GBs(s.Mem.CopyGBs) + " (" + s.Mem.Threads + " threads)");
@@ -744,14 +744,14 @@ namespace LanmeLio.Benchmark {
                 if (was != null && now != null) { AddChange("Overall", was.Value, now.Value, F.Score); }
             }
 
-            RunRecord b2;
+            RunRecord baseline;
             // bases only has entries for tests with a current score, so s.Single, s.Multi, s.Mem
             // and s.Disk are non-null inside their branches.
-            if (bases.TryGetValue(TestKind.CpuSingle, out b2)) { AddChange("CPU single-core", b2.Single.Score, s.Single.Score, F.Score); }
-            if (bases.TryGetValue(TestKind.CpuMulti, out b2)) { AddChange("CPU multi-core", b2.Multi.Score, s.Multi.Score, F.Score); }
-            if (bases.TryGetValue(TestKind.Memory, out b2)) { AddChange("Memory", b2.Mem.Score, s.Mem.Score, F.Score); AddChange("Memory read", b2.Mem.ReadGBs, s.Mem.ReadGBs, F.GBs); }
-            if (bases.TryGetValue(TestKind.Storage, out b2)) {
-                var disk = b2.Disk;
+            if (bases.TryGetValue(TestKind.CpuSingle, out baseline)) { AddChange("CPU single-core", baseline.Single.Score, s.Single.Score, F.Score); }
+            if (bases.TryGetValue(TestKind.CpuMulti, out baseline)) { AddChange("CPU multi-core", baseline.Multi.Score, s.Multi.Score, F.Score); }
+            if (bases.TryGetValue(TestKind.Memory, out baseline)) { AddChange("Memory", baseline.Mem.Score, s.Mem.Score, F.Score); AddChange("Memory read", baseline.Mem.ReadGBs, s.Mem.ReadGBs, F.GBs); }
+            if (bases.TryGetValue(TestKind.Storage, out baseline)) {
+                var disk = baseline.Disk;
                 string label = string.Equals(disk.Drive, s.Disk.Drive, StringComparison.OrdinalIgnoreCase)
                     ? "Storage (" + s.Disk.Drive + ")" : "Storage (" + disk.Drive + " → " + s.Disk.Drive + ")";
                 AddChange(label, disk.Score, s.Disk.Score, F.Score);
@@ -779,8 +779,6 @@ namespace LanmeLio.Benchmark {
             List<Item> items = new List<Item>();
             RunRecord latest = runs[0];
             foreach (RunRecord r in runs.Take(8)) {
-                RunRecord captured = r;   // ensure each iteration gets its own closure variable
-
                 Item item = new Item(Tone.Info, F.DateTimeShort(r.When), What(r)) { Glyph = "\uE9D2" };
                 if (r.Overall != null) { item.Value = F.Score(r.Overall.Value); }
                 // The newest run never gets a Compare action. The "Compared" chip is only for an
@@ -796,7 +794,7 @@ namespace LanmeLio.Benchmark {
                     if (object.ReferenceEquals(r, compareWith)) {
                         item.WithAction("Reset", "\uE711", delegate () { compareWith = null; Render(false); });
                     } else {
-                        item.WithAction("Compare", "\uE9D2", delegate () { compareWith = captured; Render(false); });
+                        item.WithAction("Compare", "\uE9D2", delegate () { compareWith = r; Render(false); });
                     }
                 }
                 items.Add(item);
@@ -857,18 +855,18 @@ namespace LanmeLio.Benchmark {
             if (runner != null || !loaded) { return; }
 
             // Removes duplicates and sorts by the enum value, so the run order does not depend on
-            // the order the caller passed. tests2[0] is then the first test in that order.
-            List<TestKind> tests2 = which.Distinct().OrderBy(delegate (TestKind k) { return (int)k; }).ToList();
+            // the order the caller passed. kinds[0] is then the first test in that order.
+            List<TestKind> kinds = which.Distinct().OrderBy(delegate (TestKind k) { return (int)k; }).ToList();
             if (demoView) {
-                runner = new DemoRunner(tests2, DemoData.Current(), captureRunning ? DemoRunner.MultiFreezePoint : -1);
+                runner = new DemoRunner(kinds, DemoData.Current(), captureRunning ? DemoRunner.MultiFreezePoint : -1);
             } else {
                 // Only a storage run needs a drive. A drive that is no longer present falls back
                 // to the system drive.
-                DriveEntry disk = tests2.Contains(TestKind.Storage) ? (realProbe.Find(CurrentDrive) ?? realProbe.SystemDrive) : null;
-                runner = new BenchRunner(tests2, realProbe, disk);
+                DriveEntry disk = kinds.Contains(TestKind.Storage) ? (realProbe.Find(CurrentDrive) ?? realProbe.SystemDrive) : null;
+                runner = new BenchRunner(kinds, realProbe, disk);
             }
 
-            runTests = tests2;
+            runTests = kinds;
             runError = null;
             chartVersion = -1;
             nowKey = "";
@@ -882,7 +880,7 @@ namespace LanmeLio.Benchmark {
             FillTests(s, Probe);
             foreach (TestKind k in Scoring.All) {
                 tests.SetState(k, TestState.Pending);
-                if (tests2.Contains(k)) {
+                if (kinds.Contains(k)) {
                     CardFor(k).Set(null, "—", "Waiting", Tone.Neutral, "Starts after the current test.");
                     tests.SetRow(k, "Waiting…");
                 } else {
@@ -897,8 +895,8 @@ namespace LanmeLio.Benchmark {
             copyBtn.Enabled = false;
             Header.LayoutButtons();
 
-            progress.Title = tests2.Count == 4 ? "Running all tests" : "Running " + Scoring.KindTitle(tests2[0]) + (tests2.Count > 1 ? " and more" : "");
-            progress.TitleNote = "about " + FormatTime(BenchRunner.PlannedTotal(tests2)) + " in total";
+            progress.Title = kinds.Count == 4 ? "Running all tests" : "Running " + Scoring.KindTitle(kinds[0]) + (kinds.Count > 1 ? " and more" : "");
+            progress.TitleNote = "about " + FormatTime(BenchRunner.PlannedTotal(kinds)) + " in total";
             progress.Set("Getting ready", "Checking what else is using the processor…", 0, Tone.Info);
 
             live.Title = "Live";
@@ -1034,9 +1032,9 @@ namespace LanmeLio.Benchmark {
                     double floor = Math.Max(0, Math.Min(cMin * 0.7, cMax * 0.6));
                     // The 1e-6 lower bound keeps the step above zero when every sample is the same
                     // value, or zero.
-                    double step2 = Ui.NiceStep(Math.Max(1e-6, (cMax - floor)) / 4);
+                    double gridStep = Ui.NiceStep(Math.Max(1e-6, (cMax - floor)) / 4);
                     // Rounding down to a whole step keeps YMin at or below the floor.
-                    live.YMin = Math.Floor(floor / step2) * step2;
+                    live.YMin = Math.Floor(floor / gridStep) * gridStep;
                     live.SetData(new[] { new ChartSeries("Now", Palette.Indigo, s.Samples) }, cats);
                 } else { live.SetData(null, null); }
             }

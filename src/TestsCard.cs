@@ -246,13 +246,13 @@ namespace LanmeLio.Benchmark {
             }
             // Profile buttons start past the "Used mainly for" prompt. PaintContent draws that
             // prompt with the same font, so the text must match.
-            int x2 = Pad + Ui.Measure("Used mainly for", T.Small).Width + T.S(12);
+            int bx = Pad + Ui.Measure("Used mainly for", T.Small).Width + T.S(12);
             int by = y + T.S(10);
             foreach (var b in profileButtons) {
                 b.SetTheme(T);
                 b.Compact = true;
-                b.Location = new Point(x2, by);
-                x2 += b.Width + T.S(6);
+                b.Location = new Point(bx, by);
+                bx += b.Width + T.S(6);
             }
         }
 
@@ -304,8 +304,8 @@ namespace LanmeLio.Benchmark {
                 // Wide layout: title and value share a line, and the title is clipped to the room
                 // left of the value, never below S(40).
                 if (!narrow && vw > 0) {
-                    int chipW = rightEdge - vw - T.S(12) - x;
-                    Ui.TextFit(g, r.Title, T.BodyBold, Palette.Text, x, top, Math.Max(T.S(40), chipW));
+                    int titleW = rightEdge - vw - T.S(12) - x;
+                    Ui.TextFit(g, r.Title, T.BodyBold, Palette.Text, x, top, Math.Max(T.S(40), titleW));
                     DrawValue(g, r, rightEdge - vw, top - T.S(5));
                     top += Ui.Measure("Ag", T.BodyBold).Height;
                 } else {

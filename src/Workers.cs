@@ -269,11 +269,11 @@ namespace LanmeLio.Benchmark {
                             // Below ~5 points of total load the per-core weighting is
                             // dividing by nothing but noise; the total counter says the
                             // same, steadier.
-                            double q = totalPerf != null ? totalPerf.NextValue() : 0;
+                            double totalPerfPct = totalPerf != null ? totalPerf.NextValue() : 0;
                             // Load-weighted mean: a core at 90 under 100 load plus an idle core at
                             // 120 gives 9000 / 100 = 90. Without a usable total reading it is
                             // null.
-                            s.PerfPct = busy > 5 ? weighted / busy : (q > 0 ? (double?)q : null);
+                            s.PerfPct = busy > 5 ? weighted / busy : (totalPerfPct > 0 ? (double?)totalPerfPct : null);
                             // At or below 1, or above 400, is a bad interval rather than
                             // a reading worth drawing.
                             if (s.PerfPct.HasValue && (s.PerfPct.Value <= 1 || s.PerfPct.Value > 400)) s.PerfPct = null;
