@@ -1,5 +1,6 @@
 namespace LanmeLio.Benchmark;
 
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -35,7 +36,7 @@ internal static class Advice
             bool usb = d.KindKey == "usb", hdd = !usb && (d.KindKey == "hdd" || cls == "hdd");
             // Decimal GB, using the whole disk when its size is known and the volume otherwise.
             // For example, 512,110,190,592 bytes gives 512.
-            long sizeNow = (long)System.Math.Round((d.DiskBytes > 0 ? d.DiskBytes : d.VolumeBytes) / 1e9);
+            long sizeNow = (long)Math.Round((d.DiskBytes > 0 ? d.DiskBytes : d.VolumeBytes) / 1e9);
             // The three storage checks exclude each other. If the measured class is sata, a drive
             // not reported as NVMe gets the NVMe suggestion, and a drive reported as NVMe is
             // flagged as slow.
@@ -64,7 +65,7 @@ internal static class Advice
                 // example, 80 GB free on a 1 TB drive is 8%.
                 if (pct < 10 || (drive.IsSystem && drive.Free < 15e9))
                     set.Add(new Item(Tone.Warn, "Drive " + drive.Letter + " is almost full",
-                            "Only " + Fmt.Bytes(drive.Free) + " free (" + System.Math.Round(pct).ToString("0", C)
+                            "Only " + Fmt.Bytes(drive.Free) + " free (" + Math.Round(pct).ToString("0", C)
                             + "%). Windows updates need room and SSDs slow down when nearly full. Free up space, or move to a larger SSD.")
                         .WithAction("Find a larger SSD", "\uE7BF", Open(owner, "ssd", Machine(m, "interface", d.KindKey == "nvme" ? "nvme" : "sata",
                             "form", d.KindKey == "nvme" ? "m2-2280" : laptop ? "2.5in" : null, "size", Gb(SuggestSize(sizeNow, 2.0)), "current", Gb(sizeNow)))));
@@ -76,11 +77,11 @@ internal static class Advice
         {
             // Binary GB, so 8,589,934,592 bytes gives 8. A total slightly under a power of two
             // still rounds to the nominal size.
-            long ramGb = (long)System.Math.Round(p.RamBytes / 1073741824.0);
+            long ramGb = (long)Math.Round(p.RamBytes / 1073741824.0);
             string? type = p.RamType, form = p.RamForm;
             string? speed = p.RamSpeed > 0 ? p.RamSpeed.ToString(C) : null;
             // Falls back to the total when no modules are listed.
-            long modGb = p.Ram.Count > 0 ? (long)System.Math.Round(p.Ram.Max(x => x.Bytes) / 1073741824.0) : ramGb;
+            long modGb = p.Ram.Count > 0 ? (long)Math.Round(p.Ram.Max(x => x.Bytes) / 1073741824.0) : ramGb;
             bool? singleChannel = p.SingleChannel;
             // Zero slots means the count is unknown, and that is treated as a free slot being
             // available.
@@ -124,7 +125,7 @@ internal static class Advice
                         "One " + modGb + " GB module and no free slot was found" + measured
                         + ". Two matching modules would double the memory bandwidth.")
                     .WithAction("Find compatible RAM", "\uE7BF", Open(owner, "ram", Machine(m,
-                        "type", type, "form", form, "speed", speed, "size", System.Math.Max(8, modGb / 2).ToString(C), "count", "2"))));
+                        "type", type, "form", form, "speed", speed, "size", Math.Max(8, modGb / 2).ToString(C), "count", "2"))));
             }
             else if (ramGb <= 8 || (profile == "gaming" && ramGb < 16))
             {
@@ -151,11 +152,11 @@ internal static class Advice
                 // Mentions clocks only when the base and current clock were read, runs exist, and
                 // the clock fell by at least 3%.
                 if (multi.BaseMhz.HasValue && multi.Runs.Length > 0 && multi.ClockMhz.HasValue && clockDrop >= 3)
-                    clocks = " and the effective clock fell about " + System.Math.Round(clockDrop).ToString("0", C) + "%";
+                    clocks = " and the effective clock fell about " + Math.Round(clockDrop).ToString("0", C) + "%";
                 // A null background share adds no note.
                 string bg = multi.BackgroundPct is >= 12 ? " Other programs were busy too, which can explain part of it." : "";
                 set.Add(new Item(Tone.Warn, "The processor slowed down under load (" + F.Change(-drop) + ")",
-                        "During the multi-core test the speed fell " + System.Math.Round(drop).ToString("0", C) + "%" + clocks +
+                        "During the multi-core test the speed fell " + Math.Round(drop).ToString("0", C) + "%" + clocks +
                         " — typical of heat or a power limit." + bg +
                         " Cool Check runs a longer thermal test and shows whether temperature is the cause.")
                     .WithAction("Get Cool Check", "\uE9CA", () => Links.Open(owner, AppInfo.SiteUrl("/apps/cool-check"))));
@@ -210,7 +211,7 @@ internal static class Advice
         if (set.Count == 0 && s.HasAll)
             items.Insert(0, new Item(Tone.Good, "No upgrade needed",
                 "Processor, memory and storage all score at or above the reference laptop"
-                + (s.Disk is not null && s.Disk.SpeedClass.StartsWith("nvme", System.StringComparison.Ordinal) ? " and the SSD is fast" : "") +
+                + (s.Disk is not null && s.Disk.SpeedClass.StartsWith("nvme", StringComparison.Ordinal) ? " and the SSD is fast" : "") +
                 ". Keep Windows and drivers up to date and this PC is in good shape."));
         // Shown whenever there is advice or any result.
         if (items.Count > 0 || !s.IsEmpty)
@@ -222,7 +223,7 @@ internal static class Advice
     /// <summary>
     /// Returns a deferred action, so the link is built and opened only when the action runs.
     /// </summary>
-    static System.Action Open(IWin32Window owner, string kind, Dictionary<string, string?> q)
+    static Action Open(IWin32Window owner, string kind, Dictionary<string, string?> q)
         => () => Links.Open(owner, SiteLinks.Go(kind, q));
 
     /// <summary>
@@ -247,7 +248,7 @@ internal static class Advice
     static long SuggestSize(long currentGb, double factor)
     {
         long[] steps = { 500, 1000, 2000, 4000 };
-        double want = System.Math.Max(500, currentGb * factor * 0.95);
+        double want = Math.Max(500, currentGb * factor * 0.95);
         foreach (var gb in steps)
             if (gb >= want) return gb;
         return 4000;

@@ -155,7 +155,7 @@ namespace LanmeLio.Benchmark
 
                 // The loop sleeps until either the next live sample (every 0.25 s) or the next
                 // window edge, whichever comes first. Waits of 2 ms or less are not slept.
-                double due = nextSpeed + 0.25;                 // whichever comes first: speed sample or edge
+                double due = nextSpeed + 0.25;
                 double wait = Math.Min(nextEdge, due) - clock.Elapsed.TotalSeconds;
                 if (wait > 0.002) Thread.Sleep(Math.Max(1, (int)(wait * 1000)));
 
@@ -448,7 +448,7 @@ namespace LanmeLio.Benchmark
         public double? Overall
         {
             // Only computed when all four parts are present.
-            get { return HasAll ? Scoring.Overall(Single, Multi, Mem, Disk) : (double?)null; }
+            get { return HasAll ? Scoring.Overall(Single, Multi, Mem, Disk) : null; }
         }
 
         public JsonObject ToJson()

@@ -32,12 +32,12 @@ internal static class Calibration
                 // Warm-up calls so that first-call costs don't land in the timings.
                 for (int i = 0; i < 50; i++) k.Unit();
                 sb.AppendLine("kernel timings (single thread, microseconds per call):");
-                sb.AppendLine("  hash     " + (Time(() => k.Hash())).ToString("0.0", C));
-                sb.AppendLine("  float    " + (Time(() => k.FloatMath())).ToString("0.0", C));
-                sb.AppendLine("  sort     " + (Time(() => k.Sort())).ToString("0.0", C));
-                sb.AppendLine("  lz       " + (Time(() => k.Compress())).ToString("0.0", C));
+                sb.AppendLine("  hash     " + Time(() => k.Hash()).ToString("0.0", C));
+                sb.AppendLine("  float    " + Time(() => k.FloatMath()).ToString("0.0", C));
+                sb.AppendLine("  sort     " + Time(() => k.Sort()).ToString("0.0", C));
+                sb.AppendLine("  lz       " + Time(() => k.Compress()).ToString("0.0", C));
                 // Unit returns nothing, so it is wrapped to fit Func<object>.
-                sb.AppendLine("  unit     " + (Time(() => { k.Unit(); return 0; })).ToString("0.0", C));
+                sb.AppendLine("  unit     " + Time(() => { k.Unit(); return 0; }).ToString("0.0", C));
             }
 
             var probe = SystemProbe.Collect();

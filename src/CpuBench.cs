@@ -31,7 +31,7 @@ namespace LanmeLio.Benchmark {
             string label = multi ? "CPU multi-core" : "CPU single-core";
             // A non-positive base clock leaves BaseMhz null. Without a sampler, the background
             // load stays null.
-            CpuResult result = new CpuResult { Threads = threads, BaseMhz = ctx.BaseMhz > 0 ? (double?)ctx.BaseMhz : null, BackgroundPct = ctx.Sampler == null ? (double?)null : ctx.Sampler.AverageLoad(RunSec) };
+            CpuResult result = new CpuResult { Threads = threads, BaseMhz = ctx.BaseMhz > 0 ? ctx.BaseMhz : null, BackgroundPct = ctx.Sampler == null ? null : ctx.Sampler.AverageLoad(RunSec) };
             ctx.ResetLive(label + " · live score", 0.5);
             ctx.Report(label, "Starting " + threads + (threads == 1 ? " thread…" : " threads…"), 0);
             // Each worker gets its own kernel instance, so a unit's state is never shared
@@ -116,7 +116,7 @@ namespace LanmeLio.Benchmark {
                     List<double> earlyPerf = cycles.Take(endRuns).SelectMany(p => p).ToList(), latePerf = cycles.Skip(cycles.Count - endRuns).SelectMany(p => p).ToList();
                     if (earlyPerf.Count > 0 && latePerf.Count > 0) {
                         double earlyMean = earlyPerf.Average(), lateMean = latePerf.Average();
-                        result.ClockDropPct = earlyMean > 0 ? (earlyMean - lateMean) / earlyMean * 100.0 : (double?)null;
+                        result.ClockDropPct = earlyMean > 0 ? (earlyMean - lateMean) / earlyMean * 100.0 : null;
                     }
                 }
             }

@@ -208,7 +208,7 @@ namespace LanmeLio.Benchmark {
                 Loaded d = new Loaded();
                 // Removes a temporary file left by an earlier crashed run before the free space is
                 // read.
-                DiskBench.CleanupLeftovers();              // a crashed run can leave a 1 GB file behind
+                DiskBench.CleanupLeftovers();
                 d.Probe = SystemProbe.Collect();
                 d.History = History.Load();
                 d.Settings = History.LoadSettings();
@@ -534,10 +534,10 @@ namespace LanmeLio.Benchmark {
 
         static double? ScoreOf(TestKind k, ResultSet s) {
             switch (k) {
-                case TestKind.CpuSingle: return s.Single == null ? (double?)null : s.Single.Score;
-                case TestKind.CpuMulti: return s.Multi == null ? (double?)null : s.Multi.Score;
-                case TestKind.Memory: return s.Mem == null ? (double?)null : s.Mem.Score;
-                default: return s.Disk == null ? (double?)null : s.Disk.Score;
+                case TestKind.CpuSingle: return s.Single == null ? null : s.Single.Score;
+                case TestKind.CpuMulti: return s.Multi == null ? null : s.Multi.Score;
+                case TestKind.Memory: return s.Mem == null ? null : s.Mem.Score;
+                default: return s.Disk == null ? null : s.Disk.Score;
             }
         }
 

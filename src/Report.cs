@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using LanmeLio.Kit;
 
 namespace LanmeLio.Benchmark
 {
@@ -13,7 +14,7 @@ namespace LanmeLio.Benchmark
         public static string Text(ResultSet s, SystemProbe p, bool demo)
         {
             var b = new StringBuilder();
-            b.AppendLine(LanmeLio.Kit.AppInfo.ProductName + " " + LanmeLio.Kit.AppInfo.Version + " — results"
+            b.AppendLine(AppInfo.ProductName + " " + AppInfo.Version + " — results"
                 + (demo ? " (DEMO DATA)" : "") + ", " + F.DateTimeShort(s.Newest));
 
             if (p != null && p.Machine != null)
@@ -21,7 +22,7 @@ namespace LanmeLio.Benchmark
                 var m = p.Machine;
                 b.AppendLine("PC: " + m.DisplayName + (m.IsLaptop ? " (laptop)" : ""));
                 b.AppendLine("Processor: " + (m.CpuName ?? "unknown") + " · " + m.CpuCores + " cores / " + m.CpuThreads + " threads");
-                string mem = LanmeLio.Kit.Fmt.Memory(p.RamBytes);
+                string mem = Fmt.Memory(p.RamBytes);
                 if (p.RamType != null) mem += " " + p.RamType + (p.RamRunningSpeed > 0 ? "-" + p.RamRunningSpeed : "");
                 if (p.Ram.Count > 0) mem += " · " + p.Ram.Count + (p.Ram.Count == 1 ? " module" : " modules");
                 // SingleChannel is a nullable flag; unknown (null) and false both leave the line
@@ -35,7 +36,7 @@ namespace LanmeLio.Benchmark
             double? over = Scoring.Overall(s);
             if (over != null)
             {
-                LanmeLio.Kit.Tone tone;
+                Tone tone;
                 // Passing no test kind selects the overall-score thresholds; the tone is not used
                 // in plain text.
                 b.AppendLine("Overall score: " + F.Score(over.Value) + " (" + Scoring.Verdict(null, over.Value, out tone)
@@ -75,7 +76,7 @@ namespace LanmeLio.Benchmark
 
             b.AppendLine();
             b.AppendLine(Scoring.ReferenceText + ".");
-            b.AppendLine(LanmeLio.Kit.AppInfo.SiteUrl("/apps/benchmark"));
+            b.AppendLine(AppInfo.SiteUrl("/apps/benchmark"));
             return b.ToString();
         }
     }

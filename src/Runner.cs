@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using LanmeLio.Kit;
 
 namespace LanmeLio.Benchmark
 {
@@ -168,11 +169,11 @@ namespace LanmeLio.Benchmark
         {
             clock.Start();
             record.When = DateTime.Now;
-            record.AppVersion = LanmeLio.Kit.AppInfo.Version;
+            record.AppVersion = AppInfo.Version;
             record.CpuName = probe.Machine != null ? probe.Machine.CpuName : null;
 
             var ctx = new BenchContext(this);
-            ctx.BaseMhz = probe.Machine != null ? (double)probe.Machine.CpuMaxMhz : 0;     // 0 if unknown
+            ctx.BaseMhz = probe.Machine != null ? probe.Machine.CpuMaxMhz : 0;     // 0 if unknown
 
             using (var sampler = new PerfSampler())
             {
@@ -226,7 +227,7 @@ namespace LanmeLio.Benchmark
                         }
                     }
                     catch (OutOfMemoryException) { outcome = TestState.Failed; if (kind == TestKind.Storage) record.DiskNote = "Not enough free memory for this test."; GC.Collect(); }
-                    catch (InvalidOperationException ex) { LanmeLio.Kit.KitProgram.LogError(ex); outcome = TestState.Failed; if (kind == TestKind.Storage) record.DiskNote = ex.Message; }
+                    catch (InvalidOperationException ex) { KitProgram.LogError(ex); outcome = TestState.Failed; if (kind == TestKind.Storage) record.DiskNote = ex.Message; }
                     lock (gate)
                     {
                         // A test cut short by Stop is shown as Stopped rather than as failed or

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using LanmeLio.Kit;
 
 namespace LanmeLio.Benchmark
 {
@@ -111,18 +112,18 @@ namespace LanmeLio.Benchmark
         public static double Ring(double score) { if (score <= 0) return 0; double f = Math.Log(score / 200) / Math.Log(100 / 4.0); return Math.Max(0.02, Math.Min(1, f)) * 100; }
 
         // The verdict under a score, with thresholds for the reference = 1000; no test kind means the overall score.
-        public static string Verdict(TestKind? kind, double score, out LanmeLio.Kit.Tone tone)
+        public static string Verdict(TestKind? kind, double score, out Tone tone)
         {
             double[] thr;
             if (kind == null) thr = new[] { 550.0, 850, 1400, 2300 };
             else switch (kind.Value) { case TestKind.CpuSingle: thr = new[] { 700.0, 900, 1300, 1800 }; break; case TestKind.CpuMulti: thr = new[] { 600.0, 900, 1800, 3500 }; break; case TestKind.Memory: thr = new[] { 550.0, 850, 1200, 1700 }; break; default: thr = new[] { 300.0, 700, 1500, 3500 }; break; }
             // Thresholds rise, and a score equal to one falls into the higher band. Good and Fast
             // share the same tone.
-            if (score < thr[0]) { tone = LanmeLio.Kit.Tone.Bad; return "Very slow"; }
-            if (score < thr[1]) { tone = LanmeLio.Kit.Tone.Warn; return "Slow"; }
-            if (score < thr[2]) { tone = LanmeLio.Kit.Tone.Info; return "Okay"; }
-            if (score < thr[3]) { tone = LanmeLio.Kit.Tone.Good; return "Good"; }
-            tone = LanmeLio.Kit.Tone.Good; return "Fast";
+            if (score < thr[0]) { tone = Tone.Bad; return "Very slow"; }
+            if (score < thr[1]) { tone = Tone.Warn; return "Slow"; }
+            if (score < thr[2]) { tone = Tone.Info; return "Okay"; }
+            if (score < thr[3]) { tone = Tone.Good; return "Good"; }
+            tone = Tone.Good; return "Fast";
         }
 
         // Where a score sits between the comparison machines, by how far it is from each on a log scale; null when there's nothing to compare.

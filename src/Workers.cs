@@ -138,7 +138,7 @@ namespace LanmeLio.Benchmark {
         volatile bool stop;
         readonly ManualResetEvent wake = new ManualResetEvent(false);
         readonly object gate = new object();
-        readonly System.Collections.Generic.List<Sample> recent = new System.Collections.Generic.List<Sample>();
+        readonly List<Sample> recent = new List<Sample>();
         Sample last;
         volatile bool perfAvailable;
         volatile bool loadAvailable;
@@ -273,7 +273,7 @@ namespace LanmeLio.Benchmark {
                             // Load-weighted mean: a core at 90 under 100 load plus an idle core at
                             // 120 gives 9000 / 100 = 90. Without a usable total reading it is
                             // null.
-                            s.PerfPct = busy > 5 ? weighted / busy : (totalPerfPct > 0 ? (double?)totalPerfPct : null);
+                            s.PerfPct = busy > 5 ? weighted / busy : (totalPerfPct > 0 ? totalPerfPct : null);
                             // At or below 1, or above 400, is a bad interval rather than
                             // a reading worth drawing.
                             if (s.PerfPct.HasValue && (s.PerfPct.Value <= 1 || s.PerfPct.Value > 400)) s.PerfPct = null;
@@ -288,7 +288,7 @@ namespace LanmeLio.Benchmark {
                         recent.Add(s);
                         // At one sample a second, 600 is about ten minutes. Dropping 100 at a time
                         // trims once per hundred samples, not every one.
-                        if (recent.Count > 600) recent.RemoveRange(0, 100);   // about ten minutes, then drop the oldest
+                        if (recent.Count > 600) recent.RemoveRange(0, 100);
                     }
                 }
             }
